@@ -11,7 +11,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
-using GameUpdater.Zip.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace GameUpdater
 {
@@ -352,7 +352,8 @@ namespace GameUpdater
 			if (!StartDownloadFilesList(false))
 				return;
 
-			StartUpdateSystem(true);
+			if (!StartUpdateSystem(true))
+				return;
 			AutoStartGame();
 		}
 		void _worker_DoWorkFull(object sender, DoWorkEventArgs e)
