@@ -555,9 +555,9 @@ namespace GameUpdater
 				if (!IsUrlExist(updaterUrl) && Globals.useReservUpdate)
 				{
 					updaterUrl = Globals.reserv_updaterURL;
-					if (IsUrlExist(updaterUrl))
+					if (!IsUrlExist(updaterUrl))
 					{
-						isUpdaterURL = true;
+						isUpdaterURL = false;
 					}
 				}
 				if (isUpdaterURL)

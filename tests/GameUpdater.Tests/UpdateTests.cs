@@ -218,6 +218,16 @@ namespace GameUpdater.Tests
 			Globals.txtVersionURL = _dead + "version.txt";
 			Assert.False(_download.CheckSelf());
 			Assert.Equal("Failed to load new updater.", _download.Label);
+
+			// a newer version whose updater is at neither address
+			_server.Files["/version.txt"] = Encoding.ASCII.GetBytes("2");
+			Globals.txtVersionURL = _server.Url + "version.txt";
+			Globals.useReservUpdate = true;
+			Globals.updaterURL = _dead + "GameUpdater.exe";
+			Globals.reserv_updaterURL = _server.Url + "missing/GameUpdater.exe";
+			_download.statusLabel(0);
+			Assert.False(_download.CheckSelf());
+			Assert.Equal("Failed to load new updater.", _download.Label);
 		}
 	}
 }
