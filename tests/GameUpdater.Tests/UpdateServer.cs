@@ -82,15 +82,20 @@ namespace GameUpdater.Tests
 			{
 				var content = Encoding.UTF8.GetBytes(namesAndContents[i + 1]);
 				xml.AppendFormat("<set name=\"\\system\\{0}\" hash=\"{1}\"/>", namesAndContents[i], Md5(content));
-				var zip = new MemoryStream();
-				using (var zipStream = new ZipOutputStream(zip))
-				{
-					zipStream.PutNextEntry(new ZipEntry(namesAndContents[i]));
-					zipStream.Write(content, 0, content.Length);
-				}
-				Files["/" + dir + "/system/" + namesAndContents[i] + ".zip"] = zip.ToArray();
+				Files["/" + dir + "/system/" + namesAndContents[i] + ".zip"] = Zip(namesAndContents[i], content);
 			}
 			Files["/" + dir + "/files.xml"] = Encoding.UTF8.GetBytes(xml + "</files>");
+		}
+
+		public static byte[] Zip(string entryName, byte[] content)
+		{
+			var zip = new MemoryStream();
+			using (var zipStream = new ZipOutputStream(zip))
+			{
+				zipStream.PutNextEntry(new ZipEntry(entryName));
+				zipStream.Write(content, 0, content.Length);
+			}
+			return zip.ToArray();
 		}
 
 		public void Release()

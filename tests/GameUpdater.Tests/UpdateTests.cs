@@ -142,14 +142,8 @@ namespace GameUpdater.Tests
 			var escaped = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "escaped.dat"));
 			File.Delete(escaped);
 			_server.Publish("fast", "escape.dat", "e");
-			var zip = new MemoryStream();
-			using (var zipStream = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(zip))
-			{
-				// "system\x/../../escaped.dat" leaves the target folder here and on Windows alike
-				zipStream.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("x/../../escaped.dat"));
-				zipStream.Write(new byte[] {1}, 0, 1);
-			}
-			_server.Files["/fast/system/escape.dat.zip"] = zip.ToArray();
+			// "system\x/../../escaped.dat" leaves the target folder here and on Windows alike
+			_server.Files["/fast/system/escape.dat.zip"] = UpdateServer.Zip("x/../../escaped.dat", new byte[] {1});
 
 			_download.StartUpdateSystem();
 
