@@ -40,6 +40,8 @@ namespace GameUpdater
 			SimpleCheckActive = true;
 			FullCheckActive = true;
 			StartActive = true;
+			_myWebClient.DownloadProgressChanged += ProgressChanged;
+			_myWebClient.DownloadFileCompleted += FileCompleted;
 		}
 
 		public static Download Instance
@@ -567,8 +569,6 @@ namespace GameUpdater
 						{
 							try
 							{
-								_myWebClient.DownloadProgressChanged += ProgressChanged;
-								_myWebClient.DownloadFileCompleted += FileCompleted;
 								_myWebClient.DownloadFileAsync(new Uri(updaterUrl),
 								                               Globals.selfArchive ? appExeName + ".zip" : "new." + appExeName);
 							}
@@ -620,8 +620,6 @@ namespace GameUpdater
 
 		public bool StartDownloadFilesList(bool full, bool other = false)
 		{
-			_myWebClient.DownloadProgressChanged += ProgressChanged;
-			_myWebClient.DownloadFileCompleted += FileCompleted;
 			string filename = "update.xml";
 			var xmlFile = new XmlTextReader(filename);
 			xmlFile.XmlResolver = null;
