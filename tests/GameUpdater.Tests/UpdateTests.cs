@@ -60,7 +60,8 @@ namespace GameUpdater.Tests
 
 		private void WaitForSuccess(string lastFile, string content)
 		{
-			WaitFor(() => Content(lastFile) == content && _download.Label == "Update successful.");
+			// the status first, so that no file is read while it is being unpacked
+			WaitFor(() => _download.Label == "Update successful." && Content(lastFile) == content);
 			Assert.True(_download.StartActive);
 			Assert.True(_download.SimpleCheckActive);
 		}
