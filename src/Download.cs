@@ -467,6 +467,7 @@ namespace GameUpdater
 		}
 
 		bool _animStarted;
+		bool _pingStarted;
 		public void animThread()
 		{
 			while (true)
@@ -481,12 +482,13 @@ namespace GameUpdater
 
 		public void Refresh()
 		{
-			if (Globals.useLoginStatus)
+			if (Globals.useLoginStatus && !_pingStarted)
 				new Thread(pingLogin) {IsBackground = true}.Start();
-			if (Globals.useGameStatus)
+			if (Globals.useGameStatus && !_pingStarted)
 				new Thread(pingGame) {IsBackground = true}.Start();
-			if (Globals.useOnline)
+			if (Globals.useOnline && !_pingStarted)
 				new Thread(pingOnline) {IsBackground = true}.Start();
+			_pingStarted = Globals.useAutorefresh;
 			if (Globals.useAnimation && !_animStarted)
 			{
 				_animStarted = true;
@@ -565,6 +567,7 @@ namespace GameUpdater
 				if (isUpdaterURL)
 				{
 					_ma.Reset();
+					_download_error = false;
 					Task.Factory.StartNew(() =>
 						{
 							try
@@ -572,14 +575,15 @@ namespace GameUpdater
 								_myWebClient.DownloadFileAsync(new Uri(updaterUrl),
 								                               Globals.selfArchive ? appExeName + ".zip" : "new." + appExeName);
 							}
-							catch (WebException)
+							catch (Exception)
 							{
 								isUpdaterURL = false;
+								_ma.Set();
 							}
 						});
 					_ma.WaitOne();
 				}
-				if (!isUpdaterURL)
+				if (!isUpdaterURL || _download_error)
 				{
 					statusLabel(5);
 					Cancel = false;
@@ -880,6 +884,7 @@ namespace GameUpdater
 		private bool unzipFile(string zipPath, string savePath, string pass = null)
 		{
 			FileStream fs = null;
+			FileStream sw = null;
 			try
 			{
 				fs = File.Open(zipPath, FileMode.Open);
@@ -901,7 +906,7 @@ namespace GameUpdater
 						{
 							fi.Directory.Create();
 						}
-						FileStream sw = fi.Create();
+						sw = fi.Create();
 						byte[] size = new byte[zip.Length];
 						zip.Read(size, 0, size.Length);
 						sw.Write(size, 0, size.Length);
@@ -916,6 +921,8 @@ namespace GameUpdater
 			{
 				if(fs != null)
 					fs.Close();
+				if(sw != null)
+					sw.Close();
 				return false;
 			}
 			return true;
@@ -1016,6 +1023,7 @@ namespace GameUpdater
 				}
 				else
 				{
+					s.Close();
 					retVal = false;
 				}
 			}

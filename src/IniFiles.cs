@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.IO;
+using System.Globalization;
 
 namespace GameUpdater {
 	/// <summary>
@@ -42,9 +43,8 @@ namespace GameUpdater {
 		}
 
 		public static float GetValue(string section, string key, float def) {
-			// Float writes store "." and reads turn it back into "," before parsing with the
-			// current culture. For example, a stored "0.75" is parsed as "0,75".
-			return Convert.ToSingle(GetValue(section, key, def.ToString()).Replace(".", ","));
+			// Float writes store ".", so reads parse with the invariant culture.
+			return Convert.ToSingle(GetValue(section, key, def.ToString(CultureInfo.InvariantCulture)), CultureInfo.InvariantCulture);
 		}
 
 		public static bool GetValue(string section, string key, bool def, string file = null) {

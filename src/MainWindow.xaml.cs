@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Threading;
 using System.Diagnostics;
+using System.ComponentModel;
 using System.IO;
 using System.Security.Cryptography;
 
@@ -17,7 +18,8 @@ namespace GameUpdater
         {
             // CodeBase is a file URI. Only its last segment is kept, so exe is a bare file name
             // such as "new.Updater.exe", and the file calls below resolve it against the current
-            // directory.
+            // directory, which is therefore set to the executable's folder first.
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             String exe = Path.GetFileName(Assembly.GetExecutingAssembly().CodeBase);
 
             // A copy whose name starts with "new." overwrites the plain-named copy, starts that
@@ -43,8 +45,14 @@ namespace GameUpdater
                 File.Copy(exe, newName);
                 string exeName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, newName);
                 // The "runas" verb asks Windows for elevation and is only honoured when
-                // UseShellExecute is set.
-                Process.Start(new ProcessStartInfo { Verb = "runas", FileName = exeName, UseShellExecute = true });
+                // UseShellExecute is set. Declining it leaves the copied file for the next start.
+                try
+                {
+                    Process.Start(new ProcessStartInfo { Verb = "runas", FileName = exeName, UseShellExecute = true });
+                }
+                catch (Win32Exception)
+                {
+                }
                 Application.Current.Shutdown();
                 // Returning here keeps the constructor from building the UI of a process that is
                 // already shutting down.
@@ -468,7 +476,15 @@ namespace GameUpdater
                 string filename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, UILanguage.isRUS() ? Globals.systemPathRUS : Globals.systemPathENG, "localization.ini");
                 IniFiles.SetValue("LanguageSet", "Language", UILanguage.isRUS() ? Globals.rusForIni : Globals.engForIni, filename);
             }
-            StartGame();
+            try
+            {
+                StartGame();
+            }
+            catch (Win32Exception)
+            {
+                // Declined elevation or a missing game file: the launcher stays open.
+                return;
+            }
             // The launcher closes once the game process has been started.
             Application.Current.Shutdown();
         }

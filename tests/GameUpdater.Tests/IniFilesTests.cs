@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace GameUpdater.Tests
@@ -44,6 +46,19 @@ namespace GameUpdater.Tests
 			Assert.False(IniFiles.GetValue("L2Updater", "FirstRun", true, file));
 			Assert.Equal("kept", IniFiles.GetValue("L2Updater", "Other", "def", file));
 			Assert.Equal("False", IniFiles.GetValue("Second", "FirstRun", "def", file));
+
+			var culture = Thread.CurrentThread.CurrentCulture;
+			try
+			{
+				Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+				IniFiles.SetValue("L2Updater", "Volume", 0.75f);
+				Assert.Equal(0.75f, IniFiles.GetValue("L2Updater", "Volume", 0f));
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+				File.Delete(IniFiles.GetLangPath("option.ini"));
+			}
 		}
 	}
 }

@@ -223,6 +223,12 @@ namespace GameUpdater.Tests
 			_download.statusLabel(0);
 			Assert.False(_download.CheckSelf());
 			Assert.Equal("Failed to load new updater.", _download.Label);
+
+			// without the reserve address the download itself fails
+			Globals.useReservUpdate = false;
+			_download.statusLabel(0);
+			Assert.False(_download.CheckSelf());
+			Assert.Equal("Failed to load new updater.", _download.Label);
 		}
 	}
 }
