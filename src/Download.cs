@@ -22,7 +22,7 @@ namespace GameUpdater
 		#region Variables
 
 		private static Dictionary<string, string> _files = new Dictionary<string, string>();
-		private readonly ManualResetEvent _ma = new ManualResetEvent(false);
+		private readonly ManualResetEvent _downloadDone = new ManualResetEvent(false);
 		private readonly WebClient _myWebClient = new WebClient();
 		public bool Autostart = true;
 		private BackgroundWorker _worker = new BackgroundWorker();
@@ -524,7 +524,7 @@ namespace GameUpdater
 		{
 			bool isUpdaterURL = true;
 			var appExeName = Path.GetFileName(Assembly.GetExecutingAssembly().CodeBase);
-			var oldFileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "new." + appExeName);
+			var newFileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "new." + appExeName);
 			var s = GetWebString(Globals.txtVersionURL);
 			if(s == null && Globals.useReservUpdate)
 				s = GetWebString(Globals.reserv_txtVersionURL);
@@ -566,7 +566,7 @@ namespace GameUpdater
 				}
 				if (isUpdaterURL)
 				{
-					_ma.Reset();
+					_downloadDone.Reset();
 					_download_error = false;
 					Task.Factory.StartNew(() =>
 						{
@@ -578,10 +578,10 @@ namespace GameUpdater
 							catch (Exception)
 							{
 								isUpdaterURL = false;
-								_ma.Set();
+								_downloadDone.Set();
 							}
 						});
-					_ma.WaitOne();
+					_downloadDone.WaitOne();
 				}
 				if (!isUpdaterURL || _download_error)
 				{
@@ -597,12 +597,12 @@ namespace GameUpdater
 				{
 					unzipFile(appExeName + ".zip", AppDomain.CurrentDomain.BaseDirectory, Globals.selfPassword);
 				}
-				Process.Start(new ProcessStartInfo{Verb = "runas", FileName = oldFileName, UseShellExecute = true});
+				Process.Start(new ProcessStartInfo{Verb = "runas", FileName = newFileName, UseShellExecute = true});
 				Process.GetCurrentProcess().Kill();
 				return false;
 			}
-			if (File.Exists(oldFileName))
-				File.Delete(oldFileName);
+			if (File.Exists(newFileName))
+				File.Delete(newFileName);
 			return true;
 		}
 
@@ -872,9 +872,9 @@ namespace GameUpdater
 				if (Cancel)
 					return false;
 				tryes++;
-				_ma.Reset();
+				_downloadDone.Reset();
 				_myWebClient.DownloadFileAsync(new Uri(URL), savePath);
-				_ma.WaitOne();
+				_downloadDone.WaitOne();
 				if (Cancel)
 					return false;
 			} while (_download_error && tryes < 10);
@@ -907,9 +907,9 @@ namespace GameUpdater
 							fi.Directory.Create();
 						}
 						sw = fi.Create();
-						byte[] size = new byte[zip.Length];
-						zip.Read(size, 0, size.Length);
-						sw.Write(size, 0, size.Length);
+						byte[] buffer = new byte[zip.Length];
+						zip.Read(buffer, 0, buffer.Length);
+						sw.Write(buffer, 0, buffer.Length);
 						sw.Close();
 					}
 					zipEntry = zip.GetNextEntry();
@@ -934,7 +934,7 @@ namespace GameUpdater
 			{
 				_download_error = true;
 			}
-			_ma.Set();
+			_downloadDone.Set();
 			Value1 = 100;
 		}
 
@@ -958,8 +958,8 @@ namespace GameUpdater
 					file.Close();
 
 					var sb = new StringBuilder();
-					foreach (byte index in retVal)
-						sb.Append(index.ToString("x2"));
+					foreach (byte b in retVal)
+						sb.Append(b.ToString("x2"));
 					return sb.ToString();
 				}
 			}

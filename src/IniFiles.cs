@@ -29,9 +29,9 @@ namespace GameUpdater {
 		public static void SetValue(string section, string key, string value, string file = null) {				
 			// The system folder is created first so that the write has a folder to land in, even
 			// on a fresh install.
-			string patchToSys = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, UILanguage.isRUS() ? Globals.systemPathRUS : Globals.systemPathENG);
-			if(Directory.Exists(patchToSys) == false)
-				Directory.CreateDirectory(patchToSys);
+			string pathToSys = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, UILanguage.isRUS() ? Globals.systemPathRUS : Globals.systemPathENG);
+			if(Directory.Exists(pathToSys) == false)
+				Directory.CreateDirectory(pathToSys);
 
 			file = file ?? GetLangPath("option.ini");
 			WritePrivateProfileString(section, key, value, file);
