@@ -1000,11 +1000,10 @@ namespace GameUpdater
 			var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			s.LingerState = new LingerOption(true, 2);
 			s.NoDelay = true;
-			char[] chars = { ':' };
-			var adress = server.Split(chars);
+			var address = server.Split(':');
 			try
 			{
-				s.Connect(adress[0], int.Parse(adress[1]));
+				s.Connect(address[0], int.Parse(address[1]));
 			}
 			catch (SocketException)
 			{

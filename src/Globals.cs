@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace GameUpdater {
 	/// <summary>
 	/// Built-in defaults held as mutable statics. Nothing in this class reads them from disk.

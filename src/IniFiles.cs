@@ -57,8 +57,7 @@ namespace GameUpdater {
 			SetValue(section, key, value.ToString(), file);
 		}
 		public static void SetValue(string section, string key, float value, string file = null) {
-			string strVal = value.ToString().Replace(",", ".");
-			SetValue(section, key, strVal, file);
+			SetValue(section, key, value.ToString().Replace(",", "."), file);
 		}
 
 		public static void SetValue(string section, string key, bool value, string file = null) {
